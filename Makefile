@@ -7,7 +7,7 @@ export MONO_PATH = $(CURDIR)/bin
 
 build:
 	mkdir -p bin
-	gcc -shared -fPIC -o bin/libuser32.so stubs/user32/user32.c -lX11
+	gcc -shared -fPIC -o bin/libuser32.so stubs/user32/user32.c -lX11 -lpthread
 	dotnet build tests
 
 test: build

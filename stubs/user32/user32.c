@@ -3,10 +3,13 @@
    gives it: the client window inside the control's own X window, and that own X window is the one
    these calls reparent, move and measure. */
 #include <X11/Xlib.h>
+#include <pthread.h>
 #include <stdint.h>
+#include <stdlib.h>
 
 typedef struct { int x, y; } POINT;
 typedef struct { int left, top, right, bottom; } RECT;
+typedef struct { Window w; int x, y, width, height; } Placement;
 typedef struct { unsigned length, flags, showCmd; POINT ptMinPosition, ptMaxPosition; RECT rcNormalPosition; } WINDOWPLACEMENT;
 
 static Display *display;
@@ -83,8 +86,37 @@ int GetWindowPlacement(uintptr_t hWnd, WINDOWPLACEMENT *placement)
 	return 1;
 }
 
+/* Win32 keeps the placement of a window that is not shown yet for when it shows, while Mono places a form
+   itself as it shows it: such a window gets the placement again once it is mapped. */
+static void *place_when_mapped(void *arg)
+{
+	Placement *p = arg;
+	Display *d = XOpenDisplay(NULL);
+	XWindowAttributes a;
+	XEvent e;
+	XSelectInput(d, p->w, StructureNotifyMask);
+	while (XGetWindowAttributes(d, p->w, &a) && a.map_state == IsUnmapped)
+		XWindowEvent(d, p->w, StructureNotifyMask, &e);
+	XMoveResizeWindow(d, p->w, p->x, p->y, p->width, p->height);
+	XCloseDisplay(d);
+	free(p);
+	return NULL;
+}
+
 int SetWindowPlacement(uintptr_t hWnd, const WINDOWPLACEMENT *placement)
 {
 	const RECT *r = &placement->rcNormalPosition;
-	return MoveWindow(hWnd, r->left, r->top, r->right - r->left, r->bottom - r->top, 1);
+	Placement p = { holder(hWnd), r->left, r->top, r->right - r->left, r->bottom - r->top }, *later;
+	XWindowAttributes a;
+	pthread_t thread;
+	if (!MoveWindow(hWnd, p.x, p.y, p.width, p.height, 1))
+		return 0;
+	if (XGetWindowAttributes(display, p.w, &a) && a.map_state == IsUnmapped && (later = malloc(sizeof p))) {
+		*later = p;
+		if (pthread_create(&thread, NULL, place_when_mapped, later))
+			free(later);
+		else
+			pthread_detach(thread);
+	}
+	return 1;
 }
