@@ -1,6 +1,4 @@
-# make: builds everything into bin/; make test: builds and runs the tests; make start PARAM='…': runs the example host.
-# Mono finds libuser32.so through LD_LIBRARY_PATH, and the client's assemblies through MONO_PATH, as the host
-# starts it by a path with a backslash; MONO_IOMAP lets such paths stand.
+# make: builds everything into bin/; make test: and runs the tests; make start PARAM=…: runs the example host (see README).
 export MONO_IOMAP = all
 export LD_LIBRARY_PATH = $(CURDIR)/bin
 export MONO_PATH = $(CURDIR)/bin
