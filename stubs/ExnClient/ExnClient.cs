@@ -69,7 +69,6 @@ namespace ExnClient
 					lblWindowState.Text = message;
 					break;
 				case MessageFromHost.CXN_HOST_DOCK_CLOSE:
-					Send(CxClientMessage.CXN_APP_CLOSING, null);
 					Close();
 					break;
 			}
@@ -88,7 +87,12 @@ namespace ExnClient
 			string param = string.Join(" ", args).Replace("$ymi$", " ");
 			ClientFrm form = new ClientFrm(param);
 			if (!new ExnIntfc { Param = param }.IsNonUI)
+			{
 				Application.Run(form);
+				// A docked window lies inside the host's, which closes on CXN_APP_CLOSING: it is sent once this window is gone.
+				if (form.docked)
+					form.Send(CxClientMessage.CXN_APP_CLOSING, null);
+			}
 			else if (ilStandardLIB.ReadToken("GetReleaseDate", param, ";") == "1")
 				form.Send(CxClientMessage.EXIT_CXN_APP, File.GetLastWriteTime(Application.ExecutablePath).ToShortDateString());
 			else
