@@ -48,6 +48,7 @@ public class HostExnTests
 		ExnIntfc exn = new ExnIntfc();
 		bool result = false;
 		OnHostThread(() => result = exn.RunExnEx("Host=AMP;ApplicationName=ampSSExtraxion;ProjectFname=" + project, toHost.Add, null));
+		File.Delete(project);
 		Assert.True(result);
 		Assert.Equal(new[] { "first", "second" }, toHost);
 		Assert.Equal("2", exn.Flag);
