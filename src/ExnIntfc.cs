@@ -466,7 +466,7 @@ namespace HostExn
 					break;
 				case (int)CxClientMessage.EXIT_CXN_APP:
 					m_ExnIntfc.Flag = message;
-					Close();
+					this.BeginInvoke((MethodInvoker)Close);
 					break;
 				default:
 					UpdateUI(msgId, message);
