@@ -160,7 +160,7 @@ namespace HostExn
 					var configLines = File.ReadAllLines(configFname);
 					// Only the first line of HostExn.txt is read; the IsDocked token found there
 					// decides docking, and "1" is the default when the file is absent.
-					return ILStandardLIB.ilStandardLIB.ReadToken("IsDocked", configLines[0], ";");
+					return ILStandardLIB.ilStandardLIB.ReadToken("IsDocked", configLines.FirstOrDefault(), ";");
 				}
 				return "1";
 			}
