@@ -168,16 +168,16 @@ namespace HostExn
 
 		private void ShowForm()
 		{
-			string hFlag = Param;
+			string callerParam = Param;
 			// IsDocked is appended after the caller's tokens, while HostFormHandle and IsNonModal
 			// are read from the copy taken before it.
-			Param = hFlag + string.Format(";{0}={1}","IsDocked", RunDocked);  
+			Param = callerParam + string.Format(";{0}={1}","IsDocked", RunDocked);  
 
-			int ownerHandle = ILStandardLIB.ilStandardLIB.s2i(ILStandardLIB.ilStandardLIB.ReadToken("HostFormHandle", hFlag, ";"), 0);
+			int ownerHandle = ILStandardLIB.ilStandardLIB.s2i(ILStandardLIB.ilStandardLIB.ReadToken("HostFormHandle", callerParam, ";"), 0);
 			
 			// Only a caller that supplies an owner form and asks for IsNonModal=1 gets a modeless
 			// window; every other path blocks here until the form closes.
-			if ((OwnerForm != null) && (ILStandardLIB.ilStandardLIB.ReadToken("IsNonModal", hFlag, ";") == "1"))
+			if ((OwnerForm != null) && (ILStandardLIB.ilStandardLIB.ReadToken("IsNonModal", callerParam, ";") == "1"))
 			{
 				hostFrm = new HostFrm(this);
 				hostFrm.Show(OwnerForm);
