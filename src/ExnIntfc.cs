@@ -399,14 +399,14 @@ namespace HostExn
 			}
 		}
 
-		private void ResetHostForm(int msgId)
+		private void ResetHostForm(int option)
 		{
 			this.FormBorderStyle = FormBorderStyle.None;
 			// 470x110 is the fixed size of the borderless status window used when the client is
 			// not docked.
 			this.Size = new Size(470, 110);
 			this.StartPosition = FormStartPosition.CenterScreen;
-			SetWait(GetMessage(msgId));
+			SetWait(GetMessage(option));
 		}
 
 		private void DelayDocking()
