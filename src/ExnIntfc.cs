@@ -424,8 +424,7 @@ namespace HostExn
 				while (true)
 				{
 					Application.DoEvents();
-					DateTime crt = DateTime.Now;
-					if ((crt - start).TotalSeconds > seconds)
+					if ((DateTime.Now - start).TotalSeconds > seconds)
 						break;
 				}
 			}
